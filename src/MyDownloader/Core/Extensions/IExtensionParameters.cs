@@ -1,0 +1,9 @@
+using System.ComponentModel;
+
+namespace MyDownloader.Core.Extensions
+{
+	public interface IExtensionParameters
+	{
+		event PropertyChangedEventHandler ParameterChanged;
+	}
+}

@@ -1,0 +1,7 @@
+namespace MyDownloader.Core.Extensions
+{
+	public interface IInitializable
+	{
+		void Init();
+	}
+}

@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace MyDownloader.Core.Extensions
+{
+	public interface IUIExtension
+	{
+		Control[] CreateSettingsView();
+
+		void PersistSettings(Control[] settingsView);
+	}
+}

@@ -1,0 +1,7 @@
+namespace MyDownloader.Core
+{
+	public enum SegmentState : int
+	{
+		Idle, Connecting, Downloading, Paused, Finished, Error
+	}
+}
