@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using MyDownloader.Core;
 using MyDownloader.Core.Common;
 using MyDownloader.Core.Protocols;
-using MyDownloader.Core.Extensions.Speed;
 using MyDownloader.Extension.Protocols;
 
 namespace BackgroundLoader
@@ -283,7 +282,7 @@ namespace BackgroundLoader
 			{
                 targetDir = Path.GetDirectoryName(_appPath) + Path.DirectorySeparatorChar + "repo" + Path.DirectorySeparatorChar;
             }
-			string targetWorkDir = PathHelper.GetWithBackslash(targetDir) + @"downloads\";
+			string targetWorkDir = PathHelper.GetWithBackslash(targetDir) + "downloads" + Path.DirectorySeparatorChar;
 
 			if(!Directory.Exists(targetDir)) Directory.CreateDirectory(targetDir);
 			if(!Directory.Exists(targetWorkDir)) Directory.CreateDirectory(targetWorkDir);
@@ -463,7 +462,7 @@ namespace BackgroundLoader
 
 		public string GetUpperPath(string currentDirPath)
 		{
-			string[] arrCurrPath = currentDirPath.Trim(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
+			string[] arrCurrPath = currentDirPath.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
 			string result = "";
 			if (arrCurrPath.Length == 1) 
 			{

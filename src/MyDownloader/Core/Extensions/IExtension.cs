@@ -1,7 +1,5 @@
 using System.Security.Permissions;
 using System.Windows.Forms;
-using MyDownloader.Core.UI;
-using MyDownloader.Core.Config;
 
 namespace MyDownloader.Core.Extensions
 {
