@@ -149,7 +149,7 @@ namespace MyDownloader.Core
 				Thread[] threads = new Thread[calculated.Length];
 				for (int i = 0; i < calculated.Length; i++)
 				{
-					list[i] = new Segment(i, calculated[i]);
+					list[i] = new Segment(calculated[i]);
 					threads[i] = new Thread(RunSegment);
 				}
 				segments = list;

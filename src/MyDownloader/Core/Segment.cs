@@ -2,14 +2,11 @@ namespace MyDownloader.Core
 {
 	public class Segment
 	{
-		public Segment(int index, CalculatedSegment range)
+		public Segment(CalculatedSegment range)
 		{
-			Index = index;
 			StartPosition = range.StartPosition;
 			EndPosition = range.EndPosition;
 		}
-
-		public int Index { get; private set; }
 
 		public long StartPosition { get; private set; }
 
