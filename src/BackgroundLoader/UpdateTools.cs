@@ -51,6 +51,7 @@ namespace BackgroundLoader
         {
             _appPath = appPath;
             _pSetting = Properties.Settings.Default;
+            IsProcess = true;
 
         }
         
@@ -72,7 +73,8 @@ namespace BackgroundLoader
 			invokeMessage("Create TodoRepo");
 			cArgs2 = new CallArguments();
 			cArgs2.urls.Add(repoServer);
-			do_CreateTodoRepoSetXml(cArgs2);
+			if (!do_CreateTodoRepoSetXml(cArgs2))
+				return;
 			invokeMessage("Create TodoRepo finish");
 			Collection<RepoTools> todoRepo = RepoTools.LoadFromRepoFile(localrepoPath+"todoRepo.xml");
 
@@ -124,7 +126,11 @@ namespace BackgroundLoader
             invokeMessage("Update App : Get TodoRepo");
 			cArgs2 = new CallArguments();
 			cArgs2.urls.Add(repoServer);
-			do_CreateTodoRepoSetXml(cArgs2);
+			if (!do_CreateTodoRepoSetXml(cArgs2))
+			{
+				if (OnFailed != null) OnFailed(this, new EventArgs());
+				return;
+			}
 
 			Collection<RepoTools> todoRepo = RepoTools.LoadFromRepoFile(localrepoPath + "todoRepo.xml");
 			invokeMessage("Update App : Get TodoRepo Success");
@@ -176,10 +182,10 @@ namespace BackgroundLoader
                         try
                         {
                             File.Delete(repoPath + todoRepo[i].AssemblyName);
+                            countEndFile++;
                         }
                         catch
                         {}
-                        countEndFile++;
                     }
 					else if (todoRepo[i].LocalState == RepoTools.FileSyncState.Equal)
 					{
@@ -211,7 +217,7 @@ namespace BackgroundLoader
 
 		#region Repository & Updater
 
-		void do_CreateTodoRepoSetXml(CallArguments cArgs)
+		bool do_CreateTodoRepoSetXml(CallArguments cArgs)
 		{
 			string statusTargetURL = "";
 			string targetDir = "";
@@ -249,9 +255,10 @@ namespace BackgroundLoader
 					client.DownloadFile(statusTargetURL, targetDir + "sourceRepo.xml");
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
-				return;
+				invokeMessage("Get Repository failed, reason : " + ex.Message);
+				return false;
 			}
 			if (RepoTools.CreateRepoFile(repoDir, targetDir + "localRepo.xml"))
 			{
@@ -268,7 +275,9 @@ namespace BackgroundLoader
                     RepoTools.EvaluateCompareRepo(localRepo, remoteRepo, null);
                 }
                 RepoTools.SaveToRepoFile(localRepo, targetDir + "todoRepo.xml");
+				return true;
 			}
+			return false;
 		}
 
 		void do_Download(CallArguments cArgs)
@@ -288,6 +297,7 @@ namespace BackgroundLoader
 			if(!Directory.Exists(targetWorkDir)) Directory.CreateDirectory(targetWorkDir);
 
 			HttpFtpProtocolExtension verticalDownloadModel = new HttpFtpProtocolExtension();
+			int firstNew = DownloadManager.Instance.Downloads.Count;
 
 			for (int i = 0; i < cArgs.urls.Count; i++)
 			{
@@ -305,7 +315,7 @@ namespace BackgroundLoader
 				DownloadManager.Instance.Add(rl, new ResourceLocation[0], localFile, 5, false);
 			}
 
-			for (int i = 0; i < DownloadManager.Instance.Downloads.Count; i++)
+			for (int i = firstNew; i < DownloadManager.Instance.Downloads.Count; i++)
 			{
 				DownloadManager.Instance.Downloads[i].SegmentStoped += new EventHandler<SegmentEventArgs>(dload_SegmentStoped);
 				DownloadManager.Instance.Downloads[i].StateChanged += new EventHandler(dload_StateChanged);

@@ -37,13 +37,11 @@ namespace BackgroundLoader.Tests
 			server.Start();
 			new Thread(Serve) { IsBackground = true }.Start();
 			Properties.Settings.Default["Server"] = serverUrl + "repodata.xml";
-			UpdateTools.IsProcess = true;
 		}
 
 		public void Dispose()
 		{
 			new UpdateTools(app + "BackgroundLoader.exe").Dispose();
-			UpdateTools.IsProcess = true;
 			server.Close();
 			Directory.Delete(root, true);
 		}
@@ -147,9 +145,14 @@ namespace BackgroundLoader.Tests
 			Assert.Equal("new", File.ReadAllText(app + "new.txt"));
 			Assert.False(File.Exists(app + "old.txt"));
 
+			File.WriteAllText(app + "repo" + Path.DirectorySeparatorChar + "new.txt", "tampered");
+			File.Delete(pub + "repodata.xml");
+			tools.Do_Update();
+			Assert.Equal("new", File.ReadAllText(app + "new.txt"));
+
 			Publish("lag.txt", "lag");
 			tools.Do_Update();
-			Assert.Equal("finished failed ", result);
+			Assert.Equal("finished failed failed ", result);
 		}
 
 		[Fact]
