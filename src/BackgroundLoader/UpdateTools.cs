@@ -296,7 +296,7 @@ namespace BackgroundLoader
 			if(!Directory.Exists(targetDir)) Directory.CreateDirectory(targetDir);
 			if(!Directory.Exists(targetWorkDir)) Directory.CreateDirectory(targetWorkDir);
 
-			HttpFtpProtocolExtension verticalDownloadModel = new HttpFtpProtocolExtension();
+			HttpFtpProtocolExtension protocolExtension = new HttpFtpProtocolExtension();
 			int firstNew = DownloadManager.Instance.Downloads.Count;
 
 			for (int i = 0; i < cArgs.urls.Count; i++)
