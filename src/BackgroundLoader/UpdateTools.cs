@@ -61,7 +61,7 @@ namespace BackgroundLoader
 		public void Do_CheckUpdate()
 		{
             string repoServer = _pSetting.Server;
-            CallArguments cArgs2;
+            CallArguments cArgs;
 
             string localrepoPath = Path.GetDirectoryName(_appPath) + Path.DirectorySeparatorChar + "repo" + Path.DirectorySeparatorChar;
 
@@ -71,9 +71,9 @@ namespace BackgroundLoader
             }
 
 			invokeMessage("Create TodoRepo");
-			cArgs2 = new CallArguments();
-			cArgs2.urls.Add(repoServer);
-			if (!do_CreateTodoRepoSetXml(cArgs2))
+			cArgs = new CallArguments();
+			cArgs.urls.Add(repoServer);
+			if (!do_CreateTodoRepoSetXml(cArgs))
 				return;
 			invokeMessage("Create TodoRepo finish");
 			Collection<RepoTools> todoRepo = RepoTools.LoadFromRepoFile(localrepoPath+"todoRepo.xml");
@@ -81,20 +81,20 @@ namespace BackgroundLoader
 			invokeMessage("Check Update");
 			if(IsDownloadNeeded(todoRepo)) 
 			{
-				cArgs2 = new CallArguments();
+				cArgs = new CallArguments();
 				string serverPath = repoServer.Substring(0, repoServer.LastIndexOf('/') + 1);
 				for (int i = 0; i < todoRepo.Count; i++)
 				{
 					if(todoRepo[i].LocalState == RepoTools.FileSyncState.Lag)
 					{
-						cArgs2.urls.Add(serverPath + todoRepo[i].AssemblyName);
+						cArgs.urls.Add(serverPath + todoRepo[i].AssemblyName);
 					}
 				}
-				cArgs2.dir = localrepoPath;
+				cArgs.dir = localrepoPath;
 				try
 				{
-					invokeMessage("Download (" + cArgs2.urls.Count.ToString() + " update)");
-					do_Download(cArgs2);
+					invokeMessage("Download (" + cArgs.urls.Count.ToString() + " update)");
+					do_Download(cArgs);
 				}
 				catch(Exception ex)
 				{
@@ -110,7 +110,7 @@ namespace BackgroundLoader
 		public void Do_Update()
 		{
             string repoServer = _pSetting.Server;
-            CallArguments cArgs2;
+            CallArguments cArgs;
 
             string repoPath = Path.GetDirectoryName(_appPath) + Path.DirectorySeparatorChar;
             string localrepoPath = Path.GetDirectoryName(_appPath) + Path.DirectorySeparatorChar + "repo" + Path.DirectorySeparatorChar;
@@ -124,9 +124,9 @@ namespace BackgroundLoader
                 return;
 
             invokeMessage("Update App : Get TodoRepo");
-			cArgs2 = new CallArguments();
-			cArgs2.urls.Add(repoServer);
-			if (!do_CreateTodoRepoSetXml(cArgs2))
+			cArgs = new CallArguments();
+			cArgs.urls.Add(repoServer);
+			if (!do_CreateTodoRepoSetXml(cArgs))
 			{
 				if (OnFailed != null) OnFailed(this, new EventArgs());
 				return;
