@@ -348,10 +348,10 @@ namespace BackgroundLoader
 			{
 				string fname = Path.GetFileName(dload.LocalFile);
 				string targetWorkDir = Path.GetDirectoryName(dload.LocalFile) + Path.DirectorySeparatorChar;
-				string targetDir = GetUpperPath(targetWorkDir) + fname;
+				string targetFile = GetUpperPath(targetWorkDir) + fname;
 
-				if(File.Exists(targetDir)) File.Delete(targetDir);
-				File.Move(dload.LocalFile,targetDir);
+				if(File.Exists(targetFile)) File.Delete(targetFile);
+				File.Move(dload.LocalFile,targetFile);
 			}
 		}
 
