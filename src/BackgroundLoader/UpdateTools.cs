@@ -400,7 +400,7 @@ namespace BackgroundLoader
 					message = "";
 					message += String.Format("{0:N2}%",dload.Progress).PadLeft(8,' ') + "  ";
 					message += dload.State.ToString().PadRight(15,' ');
-					onDownloadPogress.Invoke(new object(),new DownloadDataArgs(fileName,message,(dload.State == MyDownloader.Core.DownloaderState.Ended)?true:false));
+					onDownloadPogress.Invoke(new object(),new DownloadDataArgs(fileName,message,dload.State == DownloaderState.Ended));
 				}
 			}
 		}
